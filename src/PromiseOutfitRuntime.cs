@@ -660,9 +660,9 @@ public sealed class PromiseOutfitState : MonoBehaviour {
 
     private void LateUpdate() {
         // Clones follow the source's mask. While playing, a network record for the bound player
-        // takes priority, though corpses have a null SourceState and use their own mask.
+        // takes priority, except on corpses, which have a null SourceState and keep their own mask.
         byte mask = SourceState ? SourceState.AlternateMask : alternateMask;
-        if (Application.isPlaying && HasPlayerBinding) {
+        if (Application.isPlaying && HasPlayerBinding && !Corpse) {
             mask = PromiseOutfitNetwork.Mask(PlayerClientId, CharacterId, mask);
         }
 
