@@ -74,7 +74,7 @@ public static class Program {
         AssetBundle.Put("promisesuit", prefab);
     }
 
-    private static PlayerControllerB Player(ulong id, bool local) {
+    public static PlayerControllerB Player(ulong id, bool local) {
         PlayerControllerB player = new GameObject($"Player{id}").AddComponent<PlayerControllerB>();
         player.playerClientId = player.OwnerClientId = id;
         player.IsOwner = local;

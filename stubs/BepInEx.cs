@@ -20,7 +20,7 @@ namespace BepInEx.Configuration {
     using System.Collections.Generic;
 
     public sealed class ConfigFile {
-        private readonly Dictionary<string, object> entries = new Dictionary<string, object>();
+        private readonly Dictionary<string, object> entries = new();
 
         /// <summary>A key bound again gives the entry that it already has, so the host can set its Value.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) {

@@ -7,7 +7,7 @@ namespace UnityEngine.InputSystem {
 
     public sealed class Keyboard {
         public static Keyboard current { get; } = new Keyboard();
-        internal readonly HashSet<Key> pressed = new HashSet<Key>();
+        internal readonly HashSet<Key> pressed = new();
 
         public KeyControl this[Key key] => new KeyControl { wasPressedThisFrame = pressed.Contains(key) };
 

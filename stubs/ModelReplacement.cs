@@ -46,7 +46,7 @@ public abstract class BodyReplacementBase : MonoBehaviour {
 }
 
 public static class ModelReplacementAPI {
-    private static readonly Dictionary<string, Type> suits = new Dictionary<string, Type>();
+    private static readonly Dictionary<string, Type> suits = new();
 
     public static void RegisterSuitModelReplacement(string suitName, Type bodyReplacementClass) {
         suits[suitName] = bodyReplacementClass;

@@ -28,7 +28,7 @@ namespace Unity.Netcode {
         public bool IsListening;
         public bool IsServer;
         public readonly CustomMessagingManager CustomMessagingManager = new CustomMessagingManager();
-        public readonly Dictionary<ulong, NetworkClient> ConnectedClients = new Dictionary<ulong, NetworkClient>();
+        public readonly Dictionary<ulong, NetworkClient> ConnectedClients = new();
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
 
@@ -55,9 +55,9 @@ namespace Unity.Netcode {
 
     public sealed class CustomMessagingManager {
         public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
-        private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
+        private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new();
         /// <summary>Every message sent, for the host to read.</summary>
-        public readonly List<(string Channel, ulong Client, byte[] Bytes)> Sent = new List<(string, ulong, byte[])>();
+        public readonly List<(string Channel, ulong Client, byte[] Bytes)> Sent = new();
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
 
@@ -76,7 +76,7 @@ namespace Unity.Netcode {
     }
 
     public sealed class FastBufferWriter : IDisposable {
-        private readonly List<byte> bytes = new List<byte>();
+        private readonly List<byte> bytes = new();
 
         public FastBufferWriter(int size, Allocator allocator) { }
 

@@ -12,7 +12,7 @@ using UnityEngine.InputSystem;
 
 public class Object {
     private const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-    internal static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
+    internal static readonly List<MonoBehaviour> live = new();
     public string name;
     private bool destroyed;
 
@@ -74,7 +74,7 @@ public class Object {
 }
 
 public sealed class GameObject : Object {
-    internal readonly List<Component> components = new List<Component>();
+    internal readonly List<Component> components = new();
 
     public GameObject(string name) {
         this.name = name;
@@ -121,19 +121,19 @@ public sealed class Material : Object {
 
 public sealed class SkinnedMeshRenderer : Component {
     public Material[] sharedMaterials = Array.Empty<Material>();
-    private readonly Dictionary<int, Dictionary<int, float>> blocks = new Dictionary<int, Dictionary<int, float>>();
+    private readonly Dictionary<int, Dictionary<int, float>> blocks = new();
 
     public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) {
-        properties.values = new Dictionary<int, float>(blocks.GetValueOrDefault(materialIndex) ?? new Dictionary<int, float>());
+        properties.values = new(blocks.GetValueOrDefault(materialIndex) ?? new());
     }
 
     public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) {
-        blocks[materialIndex] = new Dictionary<int, float>(properties.values);
+        blocks[materialIndex] = new(properties.values);
     }
 }
 
 public sealed class MaterialPropertyBlock {
-    internal Dictionary<int, float> values = new Dictionary<int, float>();
+    internal Dictionary<int, float> values = new();
 
     public void SetFloat(int nameID, float value) => values[nameID] = value;
 
@@ -143,7 +143,7 @@ public sealed class MaterialPropertyBlock {
 }
 
 public static class Shader {
-    private static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
+    private static readonly Dictionary<string, int> ids = new();
 
     public static int PropertyToID(string name) {
         if (!ids.TryGetValue(name, out int id)) {
@@ -162,8 +162,8 @@ public static class Application {
 }
 
 public sealed class AssetBundle : Object {
-    private static readonly Dictionary<string, AssetBundle> files = new Dictionary<string, AssetBundle>();
-    private readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+    private static readonly Dictionary<string, AssetBundle> files = new();
+    private readonly Dictionary<string, Object> assets = new();
 
     /// <summary>The host's part: puts in an asset that the bundle file of this name would hold.</summary>
     public static void Put(string fileName, Object asset) {
