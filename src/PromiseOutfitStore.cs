@@ -42,7 +42,7 @@ public sealed class PromiseOutfitStore {
     }
 
     public void RemoveOwner(ulong owner) {
-        // The keys are copied first, since the dictionary cannot change while it is enumerated.
+        // The records are copied first, since the dictionary cannot change while it is enumerated.
         foreach (KeyValuePair<(ulong, byte), PromiseOutfitRecord> item in records.ToList()) {
             if (item.Value.Owner == owner) {
                 records.Remove(item.Key);
