@@ -59,8 +59,9 @@ public static class PromiseLightingControl {
             return;
         }
 
+        PromiseLanternLight source = model.GetComponent<PromiseLanternLight>();
         foreach (PromiseLanternLight lantern in view.GetComponentsInChildren<PromiseLanternLight>(true)) {
-            lantern.SourceState = model.GetComponent<PromiseLanternLight>();
+            lantern.SourceState = source;
         }
     }
 }
