@@ -36,11 +36,11 @@ public sealed class NanashiMumeiBody : PromiseBody {
 /// follow the source's mask.
 /// </summary>
 public sealed class PromiseLanternLight : MonoBehaviour {
-    [NonSerialized] public PromiseLanternLight SourceState;
+    [NonSerialized] public PromiseLanternLight SourceLantern;
 
     private void LateUpdate() {
         Light light = GetComponent<Light>();
-        Light source = SourceState ? SourceState.GetComponent<Light>() : null;
+        Light source = SourceLantern ? SourceLantern.GetComponent<Light>() : null;
         if (light && source) {
             light.enabled = source.enabled;
             light.intensity = source.intensity;
@@ -61,7 +61,7 @@ public static class PromiseLightingControl {
 
         PromiseLanternLight source = model.GetComponent<PromiseLanternLight>();
         foreach (PromiseLanternLight lantern in view.GetComponentsInChildren<PromiseLanternLight>(true)) {
-            lantern.SourceState = source;
+            lantern.SourceLantern = source;
         }
     }
 }

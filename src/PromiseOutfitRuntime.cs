@@ -389,7 +389,7 @@ public static class PromiseOutfitControl {
                 }
 
                 if (model.GetComponent<PromiseLanternLight>() is PromiseLanternLight lantern) {
-                    lantern.SourceState = source.GetComponent<PromiseLanternLight>();
+                    lantern.SourceLantern = source.GetComponent<PromiseLanternLight>();
                 }
             }
         }
@@ -465,7 +465,7 @@ public static class PromiseOutfitControl {
                 state.SourceState = entry.Source;
             }
             if (view.GetComponent<PromiseLanternLight>() is PromiseLanternLight lantern) {
-                lantern.SourceState = entry.Source.GetComponent<PromiseLanternLight>();
+                lantern.SourceLantern = entry.Source.GetComponent<PromiseLanternLight>();
             }
         }
     }
