@@ -650,7 +650,6 @@ public sealed class PromiseOutfitState : MonoBehaviour {
     }
 
     private void OnEnable() {
-        // Edit-mode material and ownership changes are not lifecycle callbacks.
         if (!Application.isPlaying) {
             // In edit mode, renderer lookup is redone on every enable, because edits to materials
             // or names trigger no other callback.
